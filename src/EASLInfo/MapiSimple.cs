@@ -30,10 +30,9 @@ namespace Win32Mapi
       "Not supported" };
 
     //open the session that Send uses; hwnd is the parent of MAPI's dialogs
-    public bool Logon(IntPtr hwnd)
+    public void Logon(IntPtr hwnd)
     {
       error = MAPILogon(hwnd, null, null, MAPI_LOGON_UI, 0, ref session);
-      return error == 0;
     }
 
     public void Logoff()
