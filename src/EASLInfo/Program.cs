@@ -3,7 +3,6 @@ using System.Management;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
-using ICSharpCode.SharpZipLib.GZip;
 using ICSharpCode.SharpZipLib.Zip;
 using System.Security.Principal;
 using Win32Mapi;
