@@ -60,8 +60,8 @@ namespace EASLInfoSampler
                 //attachments
                 mapi.Attach(sAtt);
                 //send!
-                int MapiFileDescriptor = -1;
-                bool Succeed = mapi.Send(sSubj, sBody, MapiFileDescriptor);
+                int attachPosition = -1;
+                bool Succeed = mapi.Send(sSubj, sBody, attachPosition);
                 mapi.Logoff();
 
                 if (!Succeed)
@@ -95,9 +95,9 @@ namespace EASLInfoSampler
 
         private static void StartDefaultClient(string sSubj, string sAtt)
         {
-            string TO = "mailto:support@belrerex.example?subject=" + sSubj + "&body=Please attach    " + sAtt + " before sending !";
+            string sMailTo = "mailto:support@belrerex.example?subject=" + sSubj + "&body=Please attach    " + sAtt + " before sending !";
             Process process = new Process();
-            process.StartInfo.FileName = TO;
+            process.StartInfo.FileName = sMailTo;
             process.StartInfo.UseShellExecute = true;
             process.StartInfo.RedirectStandardOutput = false;
             process.Start();
@@ -114,12 +114,12 @@ namespace EASLInfoSampler
             aFiles[1] = EASLRegkeys.LicPathValue + "\\sdaeasl1.ckn";
             aFiles[2] = EASLRegkeys.LicPathValue + "\\sdaeasl1.llg";
             aFiles[3] = EASLRegkeys.LicPathValue + "\\sdaeasl1.euf";
-            string sErrorQ6FileSource = EASLRegkeys.UserDataPathValue + "\\SysTune_errors.log";
-            string sErrorQ6FileDest = EASLRegkeys.UserDataPathValue + "\\SysTune_errors.tmp";
-            if (File.Exists(sErrorQ6FileSource))
+            string sErrorFileSource = EASLRegkeys.UserDataPathValue + "\\SysTune_errors.log";
+            string sErrorFileDest = EASLRegkeys.UserDataPathValue + "\\SysTune_errors.tmp";
+            if (File.Exists(sErrorFileSource))
             {
-                File.Copy(sErrorQ6FileSource, sErrorQ6FileDest, true);
-                aFiles[4] = sErrorQ6FileDest;
+                File.Copy(sErrorFileSource, sErrorFileDest, true);
+                aFiles[4] = sErrorFileDest;
             }
             aFiles[5] = EASLRegkeys.AppDataPathValue + "\\SysTune.config";
             aFiles[6] = EASLRegkeys.AppDataPathValue + "\\SysTune.local.config";
