@@ -140,7 +140,7 @@ namespace EASLInfoSampler
             writeLog("SYSTEM");
             writeLog("OSVersion: " + System.Environment.OSVersion.ToString());
             writeLog("Processor Count: " + System.Environment.ProcessorCount.ToString());
-            writeLog("System Directory: " + System.Environment.SystemDirectory.ToString());
+            writeLog("System Directory: " + System.Environment.SystemDirectory);
             writeLog("Culture: " + System.Globalization.CultureInfo.CurrentCulture.ToString());
             writeLog("Is Admin: " + IsAnAdministrator().ToString());
             getProcessorInfo();
@@ -275,8 +275,7 @@ namespace EASLInfoSampler
         {
             try
             {
-                TextWriter tw = new StreamWriter(sLogFile, true);
-                return tw;
+                return new StreamWriter(sLogFile, true);
             }
             catch (Exception ex)
             {
